@@ -517,4 +517,9 @@ public static class AdventOutfitControl {
         AdventJacketToggle.ClearCache();
     }
 }
+
+/// <summary>A model's level of detail; at Tier 2 head tracking leaves the head to the animation.</summary>
+public class RaidNightLod : MonoBehaviour {
+    public int Tier;
+}
 }

@@ -242,4 +242,9 @@ namespace AdventSuit
             return items[player.currentSuitID].unlockableName;
         }
     }
+
+    public struct AdventPersonalitySignals
+    {
+        public bool Stunned, FriendCritical, ShipPile, Music, Book, InterestingScrap, Food, Seated, Toy, FriendVisible, Weapon;
+    }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace AdventSuit
@@ -75,6 +76,8 @@ namespace AdventSuit
         /// rendered frame.
         /// </summary>
         private const float Tick = 1f / 60f;
+        /// <summary>Bones of outfit parts that are hidden; their nodes stay at rest.</summary>
+        private readonly HashSet<Transform> removedBones = new HashSet<Transform>();
 
         struct ContactPose
         {
@@ -151,6 +154,22 @@ namespace AdventSuit
             }
             accumulatedTime = 0f;
             lastOrigin = transform.position;
+        }
+
+        /// <summary>
+        /// Bit 1 removes the jacket's PhysicsBones (Bijou: the crown's bones), bit 2 the claws' bones
+        /// (Bijou: the ornaments'). Every node restarts from rest.
+        /// </summary>
+        public void SetOutfitVisibility(int removed, string character)
+        {
+            bool bijou = character == "KosekiBijou";
+            AdventJacketToggle jacket = GetComponent<AdventJacketToggle>();
+            removedBones.Clear();
+            foreach (Node n in nodes)
+                if (n.bone && !bijou && (removed & 1) != 0 && jacket && Array.IndexOf(jacket.PhysicsBones, n.bone.name) >= 0) removedBones.Add(n.bone);
+            foreach (SkinnedMeshRenderer r in GetComponentsInChildren<SkinnedMeshRenderer>(true))
+                if ((removed & (bijou && r.name == "AdventBijouCrown" ? 1 : r.name == (bijou ? "AdventBijouOrnaments" : "AdventClaws") ? 2 : 0)) != 0) removedBones.UnionWith(r.bones);
+            ResetSimulation();
         }
 
         /// <summary>Reports whether any of the suit's renderers is currently drawn.</summary>
@@ -237,7 +256,7 @@ namespace AdventSuit
             float alpha = Mathf.Clamp01(accumulatedTime / Tick);
             foreach (Node n in nodes)
             {
-                if (!n.ready || !n.bone) continue;
+                if (!n.ready || !n.bone || removedBones.Contains(n.bone)) continue;
                 n.bone.localPosition = n.restPosition;
                 n.bone.localRotation = Quaternion.Slerp(n.previousRotation, n.simulatedRotation, alpha);
                 // Re-apply the chain cone to the interpolated rotation, keeping it within the rest-angle limit.
@@ -268,7 +287,7 @@ namespace AdventSuit
             CacheContacts();
             foreach (Node n in nodes)
             {
-                if (!n.ready || !n.bone) continue;
+                if (!n.ready || !n.bone || removedBones.Contains(n.bone)) continue;
                 n.previousRotation = n.simulatedRotation;
                 Vector3 root = n.bone.position, rest = n.bone.TransformPoint(n.tip);
                 float length = Vector3.Distance(root, rest);

@@ -65,7 +65,8 @@ namespace AdventSuit
             if (Resource == null) { Logger.LogError("Missing embedded Advent models. Reinstall AdventSuit.dll."); yield break; }
             // If the bundle fails to load, no suit is registered. A missing model stops the loop,
             // so suits after it are never registered.
-            var load = AssetBundle.LoadFromStreamAsync(Resource); yield return load; Bundle = load.assetBundle;
+            var cache = new AdventBundleCache(); yield return cache.Load(Resource, System.IO.Path.Combine(Paths.CachePath, "AdventSuit")); Bundle = cache.Bundle;
+            if (cache.Warning != null) Logger.LogWarning(cache.Warning);
             if (!Bundle) { Logger.LogError("Advent asset bundle failed to load."); yield break; }
             Type[] types = { typeof(Shiori), typeof(Bijou), typeof(Nerissa), typeof(Fuwawa), typeof(Mococo) };
             for (int i = 0; i < Ids.Length; i++)
