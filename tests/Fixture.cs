@@ -41,7 +41,28 @@ sealed class Fixture : IDisposable
 
     public void Frames(int count, float delta = 1f / 60f)
     {
-        for (int i = 0; i < count; i++) EngineHost.RunFrame(delta);
+        for (int i = 0; i < count; i++) { if (client != null) System.Threading.Thread.Sleep(5); EngineHost.RunFrame(delta); }
+    }
+
+    NetworkManager client;
+
+    /// <summary>A second peer in this process, joined as client 1; the host stays the Singleton.</summary>
+    public NetworkManager Join()
+    {
+        client = new GameObject("Client").AddComponent<NetworkManager>();
+        client.Port = Net.Port;
+        client.StartClient();
+        NetworkManager.Singleton = Net;
+        Frames(3);
+        return client;
+    }
+
+    /// <summary>An expression message as a peer sends it: player id, character, expression, flags.</summary>
+    public static void Send(NetworkManager from, ulong to, ulong player, byte character, byte expression, byte flags)
+    {
+        using var w = new FastBufferWriter(11, Unity.Collections.Allocator.Temp);
+        w.WriteValueSafe(player); w.WriteValueSafe(character); w.WriteValueSafe(expression); w.WriteValueSafe(flags);
+        from.CustomMessagingManager.SendNamedMessage("GarneNex.Advent.Expressions1", to, w, NetworkDelivery.ReliableSequenced);
     }
 
     /// <summary>Player p puts on the suit of that name and the replacement is built.</summary>
@@ -58,6 +79,7 @@ sealed class Fixture : IDisposable
     public void Dispose()
     {
         UnityEngine.Object.DestroyImmediate(Plugin.gameObject);
+        client?.Shutdown();
         Net.Shutdown();
         EngineHost.Reset();
         try { Directory.Delete(Folder, true); } catch (IOException) { }
