@@ -23,6 +23,8 @@ sealed class Fixture : IDisposable
     public Fixture(bool startRound = true)
     {
         EngineHost.Reset();
+        // The network polls its manager by unscaled time, which starts again at 0 here.
+        typeof(AdventExpressionNetwork).GetField("nextCheck", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, 0f);
         Paths.ConfigPath = Path.Combine(Folder, "config");
         Paths.CachePath = Path.Combine(Folder, "cache");
         Directory.CreateDirectory(Paths.ConfigPath);
