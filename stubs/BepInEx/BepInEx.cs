@@ -14,15 +14,14 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID, Name, Version;
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public string GUID, Name;
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID;
-        public BepInDependency(string DependencyGUID) { this.DependencyGUID = DependencyGUID; }
+        public BepInDependency(string DependencyGUID) { }
     }
 
     // Set by the host before it adds a plug-in.
@@ -75,12 +74,9 @@ namespace BepInEx.Configuration
                 foreach (string raw in File.ReadAllLines(path))
                 {
                     string line = raw.Trim();
+                    int i = line.IndexOf('=');
                     if (line.StartsWith("[") && line.EndsWith("]")) current = Section(line.Substring(1, line.Length - 2).Trim());
-                    else if (current != null && !line.StartsWith("#") && line.Contains('='))
-                    {
-                        int i = line.IndexOf('=');
-                        current.Add((line.Substring(0, i).Trim(), line.Substring(i + 1).Trim()));
-                    }
+                    else if (current != null && !line.StartsWith("#") && i >= 0) current.Add((line.Substring(0, i).Trim(), line.Substring(i + 1).Trim()));
                 }
         }
 
@@ -93,7 +89,7 @@ namespace BepInEx.Configuration
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-            => Bind(section, key, defaultValue, new ConfigDescription(description));
+            => Bind(section, key, defaultValue, (ConfigDescription)null);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
@@ -126,7 +122,7 @@ namespace BepInEx.Configuration
     public class ConfigDescription
     {
         internal readonly AcceptableValueBase AcceptableValues;
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { AcceptableValues = acceptableValues; }
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues) { AcceptableValues = acceptableValues; }
     }
 
     public abstract class AcceptableValueBase

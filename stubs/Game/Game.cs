@@ -193,15 +193,16 @@ public class GrabbableObject : NetworkBehaviour
     }
 
     // The holder's use of the item.
-    public virtual void ItemActivate(bool used, bool buttonDown = true) { }
+    public virtual void ItemActivate(bool used) { }
 
-    // A weapon's blow: every living enemy within reach ahead of the holder is hit.
-    protected void Hit(Vector3 from, Vector3 forward, float reach, int force)
+    // A weapon's blow: every living enemy within reach ahead of the holder loses force hit points.
+    protected void Hit(float reach, int force)
     {
+        Transform h = playerHeldBy.transform;
         foreach (EnemyAI enemy in FindObjectsByType<EnemyAI>(FindObjectsSortMode.None))
         {
-            Vector3 d = enemy.transform.position - from;
-            if (!enemy.isEnemyDead && d.magnitude <= reach && Vector3.Angle(forward, d) <= 45f) enemy.HitEnemy(force, playerHeldBy);
+            Vector3 d = enemy.transform.position - h.position;
+            if (!enemy.isEnemyDead && d.magnitude <= reach && Vector3.Angle(h.forward, d) <= 45f) enemy.isEnemyDead = (enemy.enemyHP -= force) <= 0;
         }
     }
 
@@ -214,33 +215,26 @@ public class GrabbableObject : NetworkBehaviour
 
 public class ShotgunItem : GrabbableObject
 {
-    public override void ItemActivate(bool used, bool buttonDown = true)
-        => ShootGun(playerHeldBy.transform.position, playerHeldBy.transform.forward);
+    public override void ItemActivate(bool used) => ShootGun();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ShootGun(Vector3 shotgunPosition, Vector3 shotgunForward) => Hit(shotgunPosition, shotgunForward, 15f, 5);
+    public void ShootGun() => Hit(15f, 5);
 }
 
 public class Shovel : GrabbableObject
 {
-    public override void ItemActivate(bool used, bool buttonDown = true) => SwingShovel();
+    public override void ItemActivate(bool used) => SwingShovel();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SwingShovel(bool cancel = false)
-    {
-        if (!cancel) Hit(playerHeldBy.transform.position, playerHeldBy.transform.forward, 1.5f, 1);
-    }
+    public void SwingShovel() => Hit(1.5f, 1);
 }
 
 public class KnifeItem : GrabbableObject
 {
-    public override void ItemActivate(bool used, bool buttonDown = true) => HitKnife();
+    public override void ItemActivate(bool used) => HitKnife();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void HitKnife(bool cancel = false)
-    {
-        if (!cancel) Hit(playerHeldBy.transform.position, playerHeldBy.transform.forward, 1f, 1);
-    }
+    public void HitKnife() => Hit(1f, 1);
 }
 
 public class BoomboxItem : GrabbableObject
@@ -253,12 +247,6 @@ public class EnemyAI : NetworkBehaviour
     public bool isEnemyDead, movingTowardsTargetPlayer;
     public int enemyHP = 3, currentBehaviourStateIndex;
     public PlayerControllerB targetPlayer;
-
-    public void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null)
-    {
-        enemyHP -= force;
-        if (enemyHP <= 0) isEnemyDead = true;
-    }
 }
 
 public class VehicleController : NetworkBehaviour

@@ -28,7 +28,7 @@ namespace ModelReplacement
             void Update()
             {
                 StartOfRound round = StartOfRound.Instance;
-                if (!round || round.allPlayerScripts == null) return;
+                if (!round) return;
                 List<UnlockableItem> list = round.unlockablesList.unlockables;
                 foreach (PlayerControllerB p in round.allPlayerScripts)
                 {

@@ -7,7 +7,7 @@ namespace UnityEngine
     {
         Hips, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head,
         LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand,
-        LeftToes, RightToes, LeftEye, RightEye, Jaw, LastBone = 55
+        LeftEye = 21, RightEye, LastBone = 55
     }
 
     public struct AnimatorStateInfo

@@ -35,8 +35,8 @@ namespace UnityEngine
         readonly Dictionary<string, GameObject> loaded = new Dictionary<string, GameObject>();
 
         // Requests are done at once; the CRC is taken and not checked. Unreadable or non-text content gives no bundle.
-        public static AssetBundleCreateRequest LoadFromStreamAsync(Stream stream, uint crc = 0) => new AssetBundleCreateRequest { assetBundle = Read(() => stream), isDone = true };
-        public static AssetBundleCreateRequest LoadFromFileAsync(string path, uint crc = 0) => new AssetBundleCreateRequest { assetBundle = Read(() => File.OpenRead(path), true), isDone = true };
+        public static AssetBundleCreateRequest LoadFromStreamAsync(Stream stream, uint crc) => new AssetBundleCreateRequest { assetBundle = Read(() => stream), isDone = true };
+        public static AssetBundleCreateRequest LoadFromFileAsync(string path, uint crc) => new AssetBundleCreateRequest { assetBundle = Read(() => File.OpenRead(path), true), isDone = true };
         static AssetBundle Read(Func<Stream> open, bool close = false)
         {
             try

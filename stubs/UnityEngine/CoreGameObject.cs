@@ -113,7 +113,7 @@ namespace UnityEngine
                 foreach (var (from, to) in pairs) CopyFields(from, to, map);
             }
             finally { EngineHost.hold--; }
-            if (root.activeInHierarchy && !root.IsAsset) EngineHost.Activate(root, true);
+            if (root.active) EngineHost.Activate(root, true);
             return root;
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: the frame loop (messages found by name, coroutines, end-of-frame destroys), Time,
-// yield instructions; EngineHost is the host's part (not Unity API).
+// Coroutine, AsyncOperation; EngineHost is the host's part (not Unity API).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,11 +17,10 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
     }
 
-    public class YieldInstruction { }
-    public sealed class Coroutine : YieldInstruction { }
+    public sealed class Coroutine { }
 
     // A coroutine that yields one waits until isDone.
-    public class AsyncOperation : YieldInstruction
+    public class AsyncOperation
     {
         public bool isDone { get; internal set; }
     }
@@ -83,7 +82,7 @@ namespace UnityEngine
             if (!methods.TryGetValue(key, out MethodInfo m))
             {
                 for (Type t = b.GetType(); m == null && t != typeof(MonoBehaviour); t = t.BaseType)
-                    m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                    m = t.GetMethod(message, Object.Declared, null, Type.EmptyTypes, null);
                 methods[key] = m;
             }
             try { m?.Invoke(b, null); }

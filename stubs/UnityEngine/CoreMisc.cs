@@ -90,47 +90,49 @@ namespace UnityEngine
             return (T)Read(json, ref i, typeof(T));
         }
 
-        static object Read(string s, ref int i, Type t)
+        // Skips white space; gives the character reached.
+        static char Next(string s, ref int i)
         {
             while (char.IsWhiteSpace(s[i])) i++;
-            if (s[i] == '{')
+            return s[i];
+        }
+
+        static object Read(string s, ref int i, Type t)
+        {
+            char at = Next(s, ref i);
+            if (at == '{')
             {
                 bool engine = typeof(Object).IsAssignableFrom(t);
                 object o = engine ? null : Activator.CreateInstance(t, true);
                 FieldInfo[] fields = engine ? new FieldInfo[0] : Object.SerializedFields(t);
-                for (i++; ; i++)
+                for (i++; Next(s, ref i) != '}';)
                 {
-                    while (char.IsWhiteSpace(s[i])) i++;
-                    if (s[i] == '}') { i++; return o; }
                     string name = (string)Read(s, ref i, typeof(string));
-                    while (s[i] != ':') i++;
-                    i++;
+                    i = s.IndexOf(':', i) + 1;
                     FieldInfo f = Array.Find(fields, x => x.Name == name);
                     object v = Read(s, ref i, engine ? typeof(int) : f?.FieldType ?? typeof(object));
                     if (engine && name == "instanceID" && refs.TryGetValue((int)v, out Object found)) o = found;
                     f?.SetValue(o, v);
-                    while (char.IsWhiteSpace(s[i])) i++;
-                    if (s[i] == '}') { i++; return o; }
+                    if (Next(s, ref i) == ',') i++;
                 }
+                i++;
+                return o;
             }
-            if (s[i] == '[')
+            if (at == '[')
             {
                 Type e = t.IsArray ? t.GetElementType() : Object.IsList(t) ? t.GetGenericArguments()[0] : typeof(object);
                 var items = new List<object>();
-                for (i++; ; i++)
+                for (i++; Next(s, ref i) != ']';)
                 {
-                    while (char.IsWhiteSpace(s[i])) i++;
-                    if (s[i] == ']') break;
                     items.Add(Read(s, ref i, e));
-                    while (char.IsWhiteSpace(s[i])) i++;
-                    if (s[i] == ']') break;
+                    if (Next(s, ref i) == ',') i++;
                 }
                 i++;
                 IList list = t.IsArray ? Array.CreateInstance(e, items.Count) : Object.IsList(t) ? (IList)Activator.CreateInstance(t) : null;
                 for (int k = 0; list != null && k < items.Count; k++) if (t.IsArray) list[k] = items[k]; else list.Add(items[k]);
                 return list;
             }
-            if (s[i] == '"')
+            if (at == '"')
             {
                 var b = new StringBuilder();
                 for (i++; s[i] != '"'; i++)

@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
@@ -47,6 +47,8 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
             EngineHost.objects.Where(g => g.activeInHierarchy && !g.IsAsset).SelectMany(g => g.components).OfType<T>().ToArray();
 
+        internal const BindingFlags Declared = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+
         // A GameObject is copied with its hierarchy (GameObject.Clone); any other object member-wise, with its arrays and lists copied.
         public static T Instantiate<T>(T original) where T : Object
         {
@@ -54,27 +56,9 @@ namespace UnityEngine
             var copy = (Object)original.MemberwiseClone();
             copy.id = ++lastId;
             for (Type t = original.GetType(); t != typeof(Object); t = t.BaseType)
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    f.SetValue(copy, Dup(f.GetValue(original)));
+                foreach (FieldInfo f in t.GetFields(Declared)) f.SetValue(copy, Remap(f.GetValue(original), new Dictionary<Object, Object>()));
             copy.name = original.name + "(Clone)";
             return (T)copy;
-        }
-
-        static object Dup(object v)
-        {
-            if (v is Array a)
-            {
-                a = (Array)a.Clone();
-                if (!a.GetType().GetElementType().IsValueType) for (int i = 0; i < a.Length; i++) a.SetValue(Dup(a.GetValue(i)), i);
-                return a;
-            }
-            if (v is IList l && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(List<>))
-            {
-                var r = (IList)Activator.CreateInstance(v.GetType());
-                foreach (object x in l) r.Add(Dup(x));
-                return r;
-            }
-            return v;
         }
 
         // Unity's rule: public or [SerializeField] fields, not static, readonly or [NonSerialized], of a serializable type.
@@ -84,8 +68,7 @@ namespace UnityEngine
             if (fields.TryGetValue(type, out FieldInfo[] found)) return found;
             var list = new List<FieldInfo>();
             for (Type t = type; t != null && t != typeof(Object) && t != typeof(object); t = t.BaseType)
-                list.InsertRange(0, t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
-                    .Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsInitOnly && !f.IsNotSerialized && Serializable(f.FieldType)));
+                list.InsertRange(0, t.GetFields(Declared).Where(f => (f.IsPublic || f.IsDefined(typeof(SerializeField), false)) && !f.IsInitOnly && !f.IsNotSerialized && Serializable(f.FieldType)));
             return fields[type] = list.ToArray();
         }
 

@@ -4,22 +4,21 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly = 3 }
     public enum IndexFormat { UInt16, UInt32 }
 }
 
 namespace UnityEngine
 {
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum SkinQuality { Bone4 = 4 }
     public enum TextureFormat { RGBA32 = 4 }
 
     public class Renderer : Component
     {
-        [SerializeField] bool m_Enabled = true;
         [SerializeField] Material[] m_Materials = new Material[0];
+        [field: SerializeField] public bool enabled { get; set; } = true;
         [field: SerializeField] public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         MaterialPropertyBlock block;
-        public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])value.Clone(); }
         // No camera here: drawn while enabled on an active object with something to draw, unless shadows only.
         public bool isVisible => enabled && gameObject.activeInHierarchy && shadowCastingMode != ShadowCastingMode.ShadowsOnly && HasMesh;
@@ -62,11 +61,11 @@ namespace UnityEngine
         // Two parallel lists rather than a dictionary, so a member-wise copy duplicates them.
         List<int> ids = new List<int>();
         List<object> values = new List<object>();
-        public Shader shader { get; set; }
-        public Material(Shader shader) { this.shader = shader; }
+        // The stand-in draws nothing: the shader is not kept.
+        public Material(Shader shader) { }
         public Material(Material source)
         {
-            name = source.name; shader = source.shader;
+            name = source.name;
             ids = new List<int>(source.ids); values = new List<object>(source.values);
         }
         void Set(string name, object value)

@@ -19,17 +19,16 @@ namespace UnityEngine
         public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
     }
 
-    [Serializable]
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3
     {
         public float x, y, z;
+        public float this[int i] => i == 0 ? x : i == 1 ? y : z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero => default;
         public static Vector3 one => new Vector3(1, 1, 1);
         public static Vector3 up => new Vector3(0, 1, 0);
         public static Vector3 right => new Vector3(1, 0, 0);
         public static Vector3 forward => new Vector3(0, 0, 1);
-        public float this[int i] => i == 0 ? x : i == 1 ? y : z;
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => Mathf.Sqrt(sqrMagnitude);
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
@@ -53,37 +52,35 @@ namespace UnityEngine
         {
             float cm = current.magnitude, tm = target.magnitude;
             float m = cm + Mathf.Clamp(tm - cm, -maxMagnitudeDelta, maxMagnitudeDelta);
-            if (cm < 1e-5f || tm < 1e-5f) return current + Vector3.ClampMagnitude(target - current, maxMagnitudeDelta);
+            if (cm < 1e-5f || tm < 1e-5f) return current + ClampMagnitude(target - current, maxMagnitudeDelta);
             Vector3 c = current / cm, t = target / tm;
             float dot = Dot(c, t);
             if (dot > 1f - 1e-6f) return c * m;
-            Vector3 axis = dot < -1f + 1e-6f ? Cross(c, Mathf.Abs(c.x) < .9f ? right : up) : Cross(c, t);
+            Vector3 axis = dot < -1f + 1e-6f ? Ortho(c) : Cross(c, t);
             float angle = Mathf.Min(maxRadiansDelta, (float)Math.Acos(Mathf.Clamp(dot, -1f, 1f)));
             return Quaternion.AngleAxis(angle * Mathf.Rad2Deg, axis) * c * m;
         }
         static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
+        // A unit vector at right angles to v.
+        internal static Vector3 Ortho(Vector3 v) => Cross(v, Mathf.Abs(v.x) < .9f ? right : up).normalized;
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-        public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
-        public override bool Equals(object o) => o is Vector3 v && Equals(v);
+        public override bool Equals(object o) => o is Vector3 v && x == v.x && y == v.y && z == v.z;
         public override int GetHashCode() => (x, y, z).GetHashCode();
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
-    [Serializable]
     public struct Vector4
     {
         public float x, y, z, w;
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     }
 
-    [Serializable]
     public struct Quaternion
     {
         public float x, y, z, w;
@@ -106,7 +103,7 @@ namespace UnityEngine
         {
             Vector3 f = from.normalized, t = to.normalized;
             float d = Vector3.Dot(f, t);
-            if (d < -1f + 1e-6f) { Vector3 a = Vector3.Cross(f, Mathf.Abs(f.x) < .9f ? Vector3.right : Vector3.up).normalized; return new Quaternion(a.x, a.y, a.z, 0); }
+            if (d < -1f + 1e-6f) { Vector3 a = Vector3.Ortho(f); return new Quaternion(a.x, a.y, a.z, 0); }
             Vector3 c = Vector3.Cross(f, t);
             return Normalize(new Quaternion(c.x, c.y, c.z, 1f + d));
         }
@@ -145,13 +142,12 @@ namespace UnityEngine
             a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
         public static Vector3 operator *(Quaternion q, Vector3 v)
         {
-            Vector3 u = new Vector3(q.x, q.y, q.z), t = 2f * Vector3.Cross(u, v);
-            return v + q.w * t + Vector3.Cross(u, t);
+            Vector3 u = new Vector3(q.x, q.y, q.z), t = Vector3.Cross(u, v) * 2f;
+            return v + t * q.w + Vector3.Cross(u, t);
         }
     }
 
     // Stored as bind poses; TRS builds one.
-    [Serializable]
     public struct Matrix4x4
     {
         public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
@@ -162,22 +158,19 @@ namespace UnityEngine
         }
     }
 
-    [Serializable]
     public struct Color
     {
         public float r, g, b, a;
-        public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     }
 
-    [Serializable]
     public struct Color32
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     }
 
-    [Serializable]
     public struct Bounds
     {
         public Vector3 center, extents;
@@ -188,7 +181,6 @@ namespace UnityEngine
         public override int GetHashCode() => (center, extents).GetHashCode();
     }
 
-    [Serializable]
     public struct BoneWeight
     {
         public int boneIndex0, boneIndex1, boneIndex2, boneIndex3;
