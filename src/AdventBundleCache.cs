@@ -66,7 +66,7 @@ if(File.Exists(CachePath)){var warm=LoadFile();if(warm!=null){yield return warm;
 // zero-byte read ends the loop.
 bool staged=OpenOutput(source);if(staged){var buffer=new byte[2*1024*1024];while(true){int read=Copy(source,buffer);if(read<0){staged=false;break;}if(read==0)break;yield return null;}if(staged)staged=FinishOutput();else CloseOutput();}
 // If conversion fails, the operation's own result text becomes the Warning.
-if(staged){var convert=Recompress();if(convert!=null){yield return convert;if(convert.success&&Commit()){var warm=LoadFile();if(warm!=null){yield return warm;if(warm.assetBundle){Bundle=warm.assetBundle;Rebuilt=true;yield break;}}}else Warning="Model cache conversion did not complete: "+convert.humanReadableResult;}}}
+if(staged){var convert=Recompress();if(convert!=null){yield return convert;if(convert.success&&Commit()){var warm=LoadFile();if(warm!=null){yield return warm;if(warm.assetBundle){Bundle=warm.assetBundle;Rebuilt=true;yield break;}}}else if(!convert.success)Warning="Model cache conversion did not complete: "+convert.humanReadableResult;}}}
 // Reached after any earlier failure; the source is rewound, so it must still be readable here.
 UsedFallback=true;var direct=LoadDirect(source);if(direct!=null){yield return direct;Bundle=direct.assetBundle;}
 }finally{RemoveOwnedTemporaryFiles();}}

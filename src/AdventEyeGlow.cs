@@ -170,8 +170,11 @@ namespace AdventSuit
                 return;
             }
             // Reuses an existing component so rebinding the same model doesn't stack a second one.
-            AdventEyeGlow glow = model.GetComponent<AdventEyeGlow>() ??
-                                 model.AddComponent<AdventEyeGlow>();
+            AdventEyeGlow glow = model.GetComponent<AdventEyeGlow>();
+            if (!glow)
+            {
+                glow = model.AddComponent<AdventEyeGlow>();
+            }
             glow.Initialize();
             models[player] = glow;
             // The plugin setting seeds only the first bind per player; a choice toggled later

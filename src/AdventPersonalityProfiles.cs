@@ -12,7 +12,8 @@ namespace AdventSuit
         public static readonly string[] Ids =
         {
             "ShioriNovella", "KosekiBijou", "NerissaRavencroft",
-            "FuwawaAbyssgard", "MococoAbyssgard"
+            "FuwawaAbyssgard", "MococoAbyssgard", "CeciliaImmergreen",
+            "RaoraPanthera", "ElizabethRoseBloodflame", "GigiMurin"
         };
 
         /// <summary>

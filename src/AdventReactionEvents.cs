@@ -53,7 +53,9 @@ namespace AdventSuit
             if (!(__instance is AdventBody body) || !__result) return;
             foreach (AdventFace f in __result.GetComponentsInChildren<AdventFace>(true)) f.enabled = false;
             foreach (AdventReactionFace r in __result.GetComponentsInChildren<AdventReactionFace>(true)) r.enabled = false;
-            (__result.GetComponent<AdventDeathFace>() ?? __result.AddComponent<AdventDeathFace>()).Initialize();
+            AdventDeathFace deathFace = __result.GetComponent<AdventDeathFace>();
+            if (!deathFace) deathFace = __result.AddComponent<AdventDeathFace>();
+            deathFace.Initialize();
             AdventBijouAccessories accessories = __result.GetComponent<AdventBijouAccessories>();
             if (accessories && body.controller) accessories.Apply(
                 AdventBijouControl.CrownShown(body.controller), AdventBijouControl.OrnamentsShown(body.controller));

@@ -95,7 +95,7 @@ namespace AdventSuit
             renderers = GetComponentsInChildren<SkinnedMeshRenderer>();
             // Contact radii are stored divided by this scale and multiplied back per tick, so the
             // suit keeps its proportions at any size. The floor avoids dividing by zero.
-            float scale = Mathf.Max(0.01f, transform.lossyScale.y);
+            float scale = Mathf.Max(0.01f, Mathf.Abs(transform.lossyScale.y));
             foreach (Node n in nodes)
             {
                 if (!n.bone) continue;

@@ -32,7 +32,8 @@ namespace AdventSuit
             sourceGlow = source.GetComponent<AdventEyeGlow>();
             if (sourceGlow)
             {
-                targetGlow = GetComponent<AdventEyeGlow>() ?? gameObject.AddComponent<AdventEyeGlow>();
+                targetGlow = GetComponent<AdventEyeGlow>();
+                if (!targetGlow) targetGlow = gameObject.AddComponent<AdventEyeGlow>();
                 targetGlow.Initialize();
             }
             sourceJacket = source.GetComponent<AdventJacketToggle>();

@@ -221,7 +221,7 @@ namespace AdventSuit
         /// tracking stepped. The alignment components are added lazily on first use.
         /// </summary>
         static void After(GameObject ___replacement,SkinnedMeshRenderer ___playerModelRenderer)
-        {if(___replacement&&___replacement.name.StartsWith("Advent_",StringComparison.Ordinal)){(___replacement.GetComponent<AdventFootAlignment>()??___replacement.AddComponent<AdventFootAlignment>()).Align(___playerModelRenderer);(___replacement.GetComponent<AdventHandAlignment>()??___replacement.AddComponent<AdventHandAlignment>()).Align(___playerModelRenderer);___replacement.GetComponent<AdventHeadTracking>()?.Step();}}
+        {if(___replacement&&___replacement.name.StartsWith("Advent_",StringComparison.Ordinal)){(___replacement.GetComponent<AdventFootAlignment>() is AdventFootAlignment foot&&foot?foot:___replacement.AddComponent<AdventFootAlignment>()).Align(___playerModelRenderer);(___replacement.GetComponent<AdventHandAlignment>() is AdventHandAlignment hand&&hand?hand:___replacement.AddComponent<AdventHandAlignment>()).Align(___playerModelRenderer);___replacement.GetComponent<AdventHeadTracking>()?.Step();}}
     }
     public static class AdventSuitAvailability
     {

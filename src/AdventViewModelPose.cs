@@ -40,7 +40,7 @@ namespace AdventSuit
                              bones.First(t => t.name == "arm.R_upper").position;
             // Both sums are twice the midpoints, so half their difference moves one onto the other.
             transform.position += (player - leftUpper.position - rightUpper.position) * 0.5f;
-            (GetComponent<AdventHandAlignment>() ?? gameObject.AddComponent<AdventHandAlignment>()).Align(arms);
+            (GetComponent<AdventHandAlignment>() is AdventHandAlignment hand && hand ? hand : gameObject.AddComponent<AdventHandAlignment>()).Align(arms);
             return true;
         }
     }

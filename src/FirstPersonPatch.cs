@@ -369,8 +369,11 @@ namespace AdventSuit
                 jacket.Rebind();
             }
             AdventViewModelPose pose =
-                model.GetComponent<AdventViewModelPose>() ??
-                model.AddComponent<AdventViewModelPose>();
+                model.GetComponent<AdventViewModelPose>();
+            if (!pose)
+            {
+                pose = model.AddComponent<AdventViewModelPose>();
+            }
             pose.Initialize();
             return model;
         }

@@ -253,6 +253,11 @@ public class FaceTests
         Assert.Equal(X.Neutral, Pick("FuwawaAbyssgard"));
         s.Toy = false;
         Assert.Equal(X.Neutral, Pick("KosekiBijou"));
+        var elizabeth = new GameObject("Advent_ElizabethRoseBloodflame(Clone)");
+        Part(elizabeth, "Body");
+        R(elizabeth, "Body").sharedMesh.AddBlendShapeFrame("expr_laugh", 100, null, null, null);
+        new AdventExpressionMixer(elizabeth).Step(X.Musical, 0, true);
+        Assert.Equal(90f, W(R(elizabeth, "Body"), "expr_laugh"), 3);
     }
 
     [Fact]
