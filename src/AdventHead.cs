@@ -392,8 +392,8 @@ public void Initialize() {
 /// Puts stock materials back and destroys the twins, then rebuilds from the shown state.
 /// </summary>
 public void Rebind() {
-    // Shows the jacket first, so the meshes and fit shape match the Shown state set below.
-    Apply(true);
+    // A hidden jacket is shown first, so the meshes and fit shape match the Shown state set below.
+    if (!Shown) Apply(true);
     foreach (var slot in materialSlots) if (slot.Renderer) slot.Renderer.sharedMaterials = slot.On;
     foreach (var m in owned) {
         materialOrigins.Remove(m);
