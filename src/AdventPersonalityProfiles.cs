@@ -18,7 +18,7 @@ namespace AdventSuit
 
         /// <summary>
         /// Built once at type load, so Weights never allocates; each id maps to nine rows indexed
-        /// by expression value minus 13.
+        /// by expression value minus Curious.
         /// </summary>
         static readonly Dictionary<string, AdventExpressionWeight[][]> cached = BuildCache();
 
@@ -106,13 +106,13 @@ namespace AdventSuit
             string id, AdventExpression state)
         {
             // States outside the personality range use the shared table; inside it, index is state
-            // minus 13, e.g. Curious maps to row 0 if it is value 13.
+            // minus Curious, so Curious maps to row 0.
             if (state < AdventExpression.Curious || state > AdventExpression.ShipCelebrate)
                 return AdventExpressionProfiles.Weights(state);
             AdventExpressionWeight[][] rows;
             // Unknown ids and null fall back to the empty-id rows rather than throwing.
             if (!cached.TryGetValue(id ?? "", out rows)) rows = cached[""];
-            return rows[(byte)state - 13];
+            return rows[state - AdventExpression.Curious];
         }
 
         static AdventExpressionWeight[] BuildWeights(

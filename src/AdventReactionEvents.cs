@@ -89,11 +89,11 @@ namespace AdventSuit
         private static void Receive(ulong sender, Unity.Netcode.FastBufferReader reader)
         {
             if (!manager || !reader.TryBeginRead(11)) return;
-            reader.ReadValueSafe(out ulong playerId); reader.ReadValueSafe(out byte c); reader.ReadValueSafe(out byte e); reader.ReadValueSafe(out byte f);
+            reader.ReadValueSafe(out ulong playerId); reader.ReadValueSafe(out byte character); reader.ReadValueSafe(out byte expression); reader.ReadValueSafe(out byte flags);
             // Message is 8 bytes of player id then character, expression and flags bytes, 11 in
-            // total. Character 255 means withdraw; any other value must index Plugin.Ids, and
-            // expressions above 21 are dropped.
-            if ((c != 255 && c >= Plugin.Ids.Length) || e > 21) return;
+            // total. Character byte.MaxValue means withdraw; any other value must index Plugin.Ids,
+            // and expressions past ShipCelebrate are dropped.
+            if ((character != byte.MaxValue && character >= Plugin.Ids.Length) || expression > (byte)AdventExpression.ShipCelebrate) return;
             GameNetcodeStuff.PlayerControllerB player = (StartOfRound.Instance ? StartOfRound.Instance.allPlayerScripts : null)
                 ?.FirstOrDefault(p => p && p.playerClientId == playerId);
             // On the server a message is accepted only from the client that owns the player it
@@ -102,14 +102,14 @@ namespace AdventSuit
             if (!player || (manager.IsServer && player.OwnerClientId != sender) || (!manager.IsServer && sender != Unity.Netcode.NetworkManager.ServerClientId)) return;
             // A withdraw keeps the corpse character while the player is dead, so the ragdoll still
             // shows the right costume, and the server still relays the withdraw to the others.
-            if (c == 255) { states.Remove(playerId); if (!player.isPlayerDead) AdventReactionFace.CorpseCharacters.Remove(playerId); if (manager.IsServer) Send(playerId, c, e, f, sender); return; }
+            if (character == byte.MaxValue) { states.Remove(playerId); if (!player.isPlayerDead) AdventReactionFace.CorpseCharacters.Remove(playerId); if (manager.IsServer) Send(playerId, character, expression, flags, sender); return; }
             // Flag bits: 1 unsafe, 2 eye glow, 4 jacket hidden, 8 claws hidden, 16 crown hidden,
-            // 32 ornaments hidden. For example f = 12 hides both jacket and claws.
-            states[playerId] = new State { Character = Plugin.Ids[c], Expression = (AdventExpression)e, Unsafe = (f & 1) != 0, Glow = (f & 2) != 0, JacketHidden = (f & 4) != 0, ClawsHidden = (f & 8) != 0, CrownHidden = (f & 16) != 0, OrnamentsHidden = (f & 32) != 0, At = UnityEngine.Time.unscaledTime };
-            if (e == (byte)AdventExpression.Corpse) AdventReactionFace.CorpseCharacters[playerId] = Plugin.Ids[c];
+            // 32 ornaments hidden. For example flags = 12 hides both jacket and claws.
+            states[playerId] = new State { Character = Plugin.Ids[character], Expression = (AdventExpression)expression, Unsafe = (flags & 1) != 0, Glow = (flags & 2) != 0, JacketHidden = (flags & 4) != 0, ClawsHidden = (flags & 8) != 0, CrownHidden = (flags & 16) != 0, OrnamentsHidden = (flags & 32) != 0, At = UnityEngine.Time.unscaledTime };
+            if (expression == (byte)AdventExpression.Corpse) AdventReactionFace.CorpseCharacters[playerId] = Plugin.Ids[character];
             // The server relays to every other client but skips the sender, which already holds
             // this state.
-            if (manager.IsServer) Send(playerId, c, e, f, sender);
+            if (manager.IsServer) Send(playerId, character, expression, flags, sender);
         }
 
         private static void Send(ulong playerId, byte character, byte expression, byte flags, ulong skip = ulong.MaxValue)
@@ -187,7 +187,7 @@ namespace AdventSuit
         public static void Withdraw(GameNetcodeStuff.PlayerControllerB player)
         {
             states.Remove(player.playerClientId);
-            // Withdraw sends byte.MaxValue, the same 255 that Receive treats as a removal.
+            // Withdraw sends byte.MaxValue as the character, which Receive treats as a removal.
             if (manager && manager.IsListening && player.IsOwner)
                 Send(player.playerClientId, byte.MaxValue, 0, 0);
         }

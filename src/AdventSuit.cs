@@ -193,9 +193,9 @@ namespace AdventSuit
             float blink=Time.time-blinkStart;Weight(0,Plugin.Blink.Value&&!Player.isPlayerDead&&blink>=0&&blink<.18f?Mathf.Sin(blink/.18f*Mathf.PI)*100:0);
             float tx=0,ty=0;
             // The attention direction is moved into the head's rest frame before taking angles.
-            // 57.29578 converts radians to degrees. Yaw is clamped to ±18° and pitch to ±12°, with
-            // pitch negated so that a target above the head rotates the eye upward.
-            if(Plugin.Eyes.Value&&tracking&&tracking.HasAttentionTarget&&!Player.isPlayerDead){Vector3 local=Quaternion.Inverse(head.rotation*headFrame)*tracking.AttentionDirection.normalized;tx=Mathf.Clamp(Mathf.Atan2(local.x,local.z)*57.29578f,-18,18);ty=Mathf.Clamp(-Mathf.Asin(local.y)*57.29578f,-12,12);}
+            // Yaw is clamped to ±18° and pitch to ±12°, with pitch negated so that a target above
+            // the head rotates the eye upward.
+            if(Plugin.Eyes.Value&&tracking&&tracking.HasAttentionTarget&&!Player.isPlayerDead){Vector3 local=Quaternion.Inverse(head.rotation*headFrame)*tracking.AttentionDirection.normalized;tx=Mathf.Clamp(Mathf.Atan2(local.x,local.z)*Mathf.Rad2Deg,-18,18);ty=Mathf.Clamp(-Mathf.Asin(local.y)*Mathf.Rad2Deg,-12,12);}
             x=Mathf.Lerp(x,tx,1-Mathf.Exp(-Time.deltaTime*12));y=Mathf.Lerp(y,ty,1-Mathf.Exp(-Time.deltaTime*12));
             // Each eye is reset to its captured rest rotation every frame before the offset is
             // applied. This keeps the delta from accumulating across frames. The Euler offset is

@@ -250,7 +250,7 @@ namespace AdventSuit
             Mesh mesh = new()
             {
                 name = source.name + "_AdventFirstPerson",
-                indexFormat = vertices.Count > 65535
+                indexFormat = vertices.Count > ushort.MaxValue
                     ? UnityEngine.Rendering.IndexFormat.UInt32
                     : UnityEngine.Rendering.IndexFormat.UInt16,
                 vertices = Subset(source.vertices, vertices)
