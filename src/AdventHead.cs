@@ -144,7 +144,7 @@ public void Step() {
     TrackingEnabled = Plugin.HeadTracking.Value;
     bool playerControlledTracking = Player && TrackingEnabled && !Player.isPlayerDead && Player.isPlayerControlled;
     Initialize();
-    WorldAimFrame = Player ? Player.transform.rotation : (Quaternion?)null;
+    WorldAimFrame = Player ? Player.transform.rotation : null;
     var frame = WorldAimFrame ?? transform.rotation;
     var aim = frame * Vector3.forward;
     var correctionAim = aim;

@@ -317,12 +317,11 @@ namespace AdventSuit
             context.Critical = Player.criticallyInjured || Player.health < 10;
             if (context.Dead) CorpseCharacters[Player.playerClientId] = Character;
             else CorpseCharacters.Remove(Player.playerClientId);
-            string character = Character;
             AdventExpression original = selection.Choose(context, now);
             AdventPersonalitySignals signals = Player.IsOwner && personality != null
                 ? personality.Gather(now) : default(AdventPersonalitySignals);
             Current = AdventPersonalityProfiles.Select(
-                character, original, signals);
+                Character, original, signals);
             AdventExpression remote;
             // A remote state is taken only while alive, and never a remote Dead; death is always
             // applied locally below.

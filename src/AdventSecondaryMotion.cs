@@ -283,7 +283,7 @@ namespace AdventSuit
             // Each tick starts from the rest pose, so "rest" below means the tip under the
             // parent's current animated transform.
             PrepareForAvatarPose();
-            float dt = Tick, scale = Mathf.Max(.01f, Mathf.Abs(transform.lossyScale.y));
+            float scale = Mathf.Max(.01f, Mathf.Abs(transform.lossyScale.y));
             CacheContacts();
             foreach (Node n in nodes)
             {
@@ -301,7 +301,7 @@ namespace AdventSuit
                 float maximum = n.maxAngle > 0f ? n.maxAngle : (n.category == 2 ? 9f : n.category == 3 ? 8f : n.category == 0 ? 55f : 20f);
                 // Verlet step. With stiffness 75, the spring pulls 75 × (1/60)² ≈ 2.1% of the gap
                 // per tick, and the clamp stops the pull from overshooting.
-                n.point += velocity + (rest - n.point) * Mathf.Clamp01(stiffness * dt * dt) + Physics.gravity * (Gravity * scale * dt * dt * gravity);
+                n.point += velocity + (rest - n.point) * Mathf.Clamp01(stiffness * Tick * Tick) + Physics.gravity * (Gravity * scale * Tick * Tick * gravity);
                 bool collided = false; Vector3 collisionNormal = Vector3.zero;
                 Vector3 offset = n.point - root;
                 // When the point sits on the root, there is no direction, so the rest direction is
@@ -340,8 +340,7 @@ namespace AdventSuit
                     // Keeps the tip within maxChainAngle of the direction captured relative to the
                     // anchor at setup.
                     target = Vector3.RotateTowards(anchored.normalized * length, n.point - root, n.maxChainAngle * Mathf.Deg2Rad, 0f);
-                    Vector3 chain = target.normalized * length;
-                    n.point = root + chain;
+                    n.point = root + target.normalized * length;
                 }
                 Quaternion rotate = Quaternion.FromToRotation(rest - root, n.point - root);
                 // The final rotation is clamped again, because collision and the chain cone can

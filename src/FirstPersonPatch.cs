@@ -322,9 +322,9 @@ namespace AdventSuit
         /// </summary>
         public static GameObject Convert(GameObject model)
         {
-            AdventJacketToggle jacketComponent = model.GetComponent<AdventJacketToggle>();
+            AdventJacketToggle jacket = model.GetComponent<AdventJacketToggle>();
             // Called before any renderer changes; Rebind runs after them.
-            if (jacketComponent) jacketComponent.PrepareForViewConversion();
+            if (jacket) jacket.PrepareForViewConversion();
             HashSet<Transform> arms = ArmBones(model);
             foreach (SkinnedMeshRenderer renderer in
                      model.GetComponentsInChildren<SkinnedMeshRenderer>(true))
@@ -362,8 +362,6 @@ namespace AdventSuit
                     UnityEngine.Rendering.ShadowCastingMode.Off;
             }
             StripSimulation(model);
-            AdventJacketToggle jacket =
-                model.GetComponent<AdventJacketToggle>();
             if (jacket)
             {
                 jacket.Rebind();
