@@ -2,16 +2,16 @@ using UnityEngine;
 
 namespace AdventSuit;
 
-/// <summary>Game-state expression chooser with intentional hold timing.</summary>
+/// <summary>
+/// One frame of game state that Choose turns into an expression.
+/// </summary>
 public struct AdventExpressionContext {
-    /// <summary>
-    /// One frame of game state that Choose turns into an expression.
-    /// </summary>
     public bool Dead, Critical, EnemyNear, Fear, Chased, Dancing, Driving, WeaponHeld;
     public bool TwinVisibleClose, TwinUnsafe, TwinDeadNear, AdventCorpseVisible;
     public bool Unsafe => EnemyNear || Fear || Chased;
 }
 
+/// <summary>Game-state expression chooser with intentional hold timing.</summary>
 public sealed class AdventExpressionSelection {
     /// <summary>
     /// Expiry times in the same clock as the now argument; -1 means not active.

@@ -204,27 +204,27 @@ public sealed class AdventInkOutline : MonoBehaviour {
     public void Step(bool forceShapes = false) {
         Initialize();
         foreach (var p in pairs) if (p.Source && p.Ink) {
-            var s = p.Source;
-            var i = p.Ink;
+            var source = p.Source;
+            var ink = p.Ink;
             // The outline casts no shadow of its own and hides with the body.
-            bool draw = s.enabled && s.shadowCastingMode != ShadowCastingMode.ShadowsOnly;
-            if (i.enabled != draw) i.enabled = draw;
-            int layer = s.gameObject.layer;
-            if (i.gameObject.layer != layer) i.gameObject.layer = layer;
-            if (p.Mesh != s.sharedMesh) {
-                p.Mesh = s.sharedMesh;
-                i.sharedMesh = p.Mesh;
+            bool draw = source.enabled && source.shadowCastingMode != ShadowCastingMode.ShadowsOnly;
+            if (ink.enabled != draw) ink.enabled = draw;
+            int layer = source.gameObject.layer;
+            if (ink.gameObject.layer != layer) ink.gameObject.layer = layer;
+            if (p.Mesh != source.sharedMesh) {
+                p.Mesh = source.sharedMesh;
+                ink.sharedMesh = p.Mesh;
                 // The shape count is cached with the mesh, and the outline is given the same mesh,
                 // so indices match.
                 p.Shapes = p.Mesh ? p.Mesh.blendShapeCount : 0;
             }
-            var b = s.localBounds;
-            if (p.Bounds != b) { p.Bounds = b; i.localBounds = b; }
+            var b = source.localBounds;
+            if (p.Bounds != b) { p.Bounds = b; ink.localBounds = b; }
             // Copy blend shapes only while either renderer is actually drawn.
-            if (i.enabled && (forceShapes || s.isVisible || i.isVisible))
+            if (ink.enabled && (forceShapes || source.isVisible || ink.isVisible))
                 for (int k = 0; k < p.Shapes; k++) {
-                    float w = s.GetBlendShapeWeight(k);
-                    if (i.GetBlendShapeWeight(k) != w) i.SetBlendShapeWeight(k, w);
+                    float w = source.GetBlendShapeWeight(k);
+                    if (ink.GetBlendShapeWeight(k) != w) ink.SetBlendShapeWeight(k, w);
                 }
         }
     }
@@ -300,13 +300,13 @@ public sealed class AdventJacketToggle : MonoBehaviour {
 
         var materials = renderer.sharedMaterials;
         var submeshes = new int[source.subMeshCount][];
-        int originalTriangles = 0;
+        int removedTriangles = 0;
         for (int submesh = 0; submesh < submeshes.Length; submesh++) {
             var triangles = source.GetTriangles(submesh);
             // A submesh with a jacket material is emptied whole, so its triangle count still goes
             // into Removed.
             if (submesh < materials.Length && MaterialIsJacket(materials[submesh])) {
-                originalTriangles += triangles.Length / 3;
+                removedTriangles += triangles.Length / 3;
                 submeshes[submesh] = new int[0];
                 continue;
             }
@@ -315,14 +315,14 @@ public sealed class AdventJacketToggle : MonoBehaviour {
                 // A triangle is dropped only when all three of its vertices are jacket vertices.
                 // Triangles on the border stay.
                 if (vertexJacket[triangles[i]] && vertexJacket[triangles[i + 1]] && vertexJacket[triangles[i + 2]])
-                    originalTriangles++;
+                    removedTriangles++;
                 else { kept.Add(triangles[i]); kept.Add(triangles[i + 1]); kept.Add(triangles[i + 2]); }
             }
             submeshes[submesh] = kept.ToArray();
         }
         // If nothing is removed, On and Off are the same mesh with Removed 0, so Initialize adds
         // no slot for it.
-        if (originalTriangles == 0) {
+        if (removedTriangles == 0) {
             cache[source] = new Variant { On = source, Off = source };
             return cache[source];
         }
@@ -338,7 +338,7 @@ public sealed class AdventJacketToggle : MonoBehaviour {
         // SetTriangles ran without recalculating bounds; copying the source bounds keeps culling
         // the same in both states.
         off.bounds = source.bounds;
-        variant = new Variant { On = source, Off = off, Removed = originalTriangles };
+        variant = new Variant { On = source, Off = off, Removed = removedTriangles };
         cache[source] = variant;
         originals[off] = source;
         return variant;

@@ -26,7 +26,7 @@ namespace AdventSuit
         static readonly Dictionary<ulong, Entry> ledger =
             new Dictionary<ulong, Entry>();
         static StartOfRound scene;
-        static bool phase;
+        static bool wasShipPhase;
         static bool seeded;
         static GrabbableObject[] objects = new GrabbableObject[0];
         static float nextObjects;
@@ -96,13 +96,13 @@ namespace AdventSuit
                 seeded = false;
             }
             if (!scene) return;
-            bool inside = scene.inShipPhase;
+            bool shipPhase = scene.inShipPhase;
             // Leaving the ship phase rearms every rule, letting the pile reaction fire once again
             // next time in the ship.
-            if (seeded && phase && !inside)
+            if (seeded && wasShipPhase && !shipPhase)
                 foreach (Entry entry in ledger.Values)
                     entry.Rule.Reset(entry.Player && entry.Player.isInHangarShipRoom);
-            phase = inside;
+            wasShipPhase = shipPhase;
             seeded = true;
             foreach (Entry entry in ledger.Values)
                 if (entry.Player && entry.Player.OwnerClientId == entry.Owner)

@@ -117,11 +117,11 @@ namespace AdventSuit
                     {
                         // Distance from the node's starting tip to the capsule axis, in unscaled
                         // units.
-                        float limit = c.radius + n.radius, maximum = Vector3.Distance(n.point, Closest(n.point, c.a.position, c.b ? c.b.position : c.a.position)) / scale;
+                        float limit = c.radius + n.radius, distance = Vector3.Distance(n.point, Closest(n.point, c.a.position, c.b ? c.b.position : c.a.position)) / scale;
                         // Mode 1 shrinks the radius to just under that starting distance, so a tip
                         // that begins inside the capsule is not shoved out. With limit 0.078 and
                         // distance 0.05, the radius becomes 0.048.
-                        n.contactRadii[i] = n.collisionMode == 1 ? Mathf.Min(limit, Mathf.Max(0f, maximum - 0.002f)) : limit;
+                        n.contactRadii[i] = n.collisionMode == 1 ? Mathf.Min(limit, Mathf.Max(0f, distance - 0.002f)) : limit;
                     }
                 }
                 n.ready = true;

@@ -449,16 +449,16 @@ namespace AdventSuit
         /// </summary>
         public static void Install(Harmony harmony)
         {
-            Type mesh = typeof(BodyReplacementBase).Assembly.GetType(
+            Type meshHelper = typeof(BodyReplacementBase).Assembly.GetType(
                 "ModelReplacement.Scripts.MeshHelper",
                 true);
             var method = AccessTools.Method(
-                mesh,
+                meshHelper,
                 "ConvertModelToViewModel",
                 new[] { typeof(GameObject) });
             if (method == null)
             {
-                throw new MissingMethodException(mesh.FullName,
+                throw new MissingMethodException(meshHelper.FullName,
                     "ConvertModelToViewModel");
             }
             harmony.Patch(
