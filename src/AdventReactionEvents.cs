@@ -9,9 +9,9 @@ namespace AdventSuit
 {
     public static class AdventReactionEvents
     {
-        public static void Install(Harmony h)
+        public static void Install(Harmony harmony)
         {
-            h.Patch(AccessTools.Method(typeof(PlayerControllerB), nameof(PlayerControllerB.DamagePlayer)),
+            harmony.Patch(AccessTools.Method(typeof(PlayerControllerB), nameof(PlayerControllerB.DamagePlayer)),
                 new HarmonyMethod(typeof(AdventReactionEvents), nameof(BeforeDamage)),
                 new HarmonyMethod(typeof(AdventReactionEvents), nameof(AfterDamage)));
             // Weapon types are looked up by name and a missing method is skipped, so one absent
@@ -21,10 +21,10 @@ namespace AdventSuit
                 new[] { typeof(Shovel).FullName, nameof(Shovel.SwingShovel) },
                 new[] { typeof(KnifeItem).FullName, nameof(KnifeItem.HitKnife) } })
             {
-                var m = AccessTools.Method(AccessTools.TypeByName(route[0]), route[1]);
-                if (m != null) h.Patch(m, postfix: new HarmonyMethod(typeof(AdventReactionEvents), nameof(UsedWeapon)));
+                var method = AccessTools.Method(AccessTools.TypeByName(route[0]), route[1]);
+                if (method != null) harmony.Patch(method, postfix: new HarmonyMethod(typeof(AdventReactionEvents), nameof(UsedWeapon)));
             }
-            h.Patch(AccessTools.Method(typeof(BodyReplacementBase), "LoadRagdollReplacement"),
+            harmony.Patch(AccessTools.Method(typeof(BodyReplacementBase), "LoadRagdollReplacement"),
                 postfix: new HarmonyMethod(typeof(AdventReactionEvents), nameof(Ragdoll)));
         }
 
